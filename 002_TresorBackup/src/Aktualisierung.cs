@@ -21,7 +21,10 @@ namespace TresorBackup
         /// Id must equal "id" in the signed manifest, and it also forms the download path.
         /// </summary>
         public const string Id = "tresorbackup";
-        public const string Basis = "https://updates.example/apps/downloads/";
+        /// <summary>
+        /// TRESOR_BACKUP_UPDATEURL points the update search at another server, such as a test server.
+        /// </summary>
+        public static readonly string Basis = Environment.GetEnvironmentVariable("TRESOR_BACKUP_UPDATEURL") ?? "https://updates.example/apps/downloads/";
         /// <summary>
         /// Downloads go to a fixed temp folder, which is emptied before each download.
         /// </summary>

@@ -150,7 +150,7 @@ namespace TresorBackup
 
             // Kopfleiste mit Logo, Titel und Schließen-Knopf
             var bar = new Grid { Height = 42, Background = System.Windows.Media.Brushes.Transparent };
-            var head = UI.H(UI.LogoImage(20), UI.M(UI.T(title, 13, "Dim", true), left: 9));
+            var head = UI.H(UI.LogoImage(20), UI.M(UI.T(title, 13, "Dim", true), l: 9));
             head.VerticalAlignment = VerticalAlignment.Center; head.Margin = new System.Windows.Thickness(16, 0, 0, 0);
             bar.Children.Add(head);
             var closeBtn = new System.Windows.Controls.Button { Style = UI.S("Close"), HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
