@@ -8,8 +8,8 @@ restic_lizenz=${RESTIC_LIZENZ:-/usr/share/doc/restic/copyright}
 dotnet build 001_TresorBackup/TresorBackupSetup.csproj -nologo -v q -p:ResticExe="$restic_exe" -p:ResticLizenz="$restic_lizenz"
 dotnet build tests/TresorBackup.Tests.csproj -nologo -v q
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
-# Ein eigenes Zuhause: Cfg.Dir liegt unter LocalApplicationData, claude schreibt ~/.claude.json.
+# Ein eigenes Zuhause (auch für Temporäres): Cfg.Dir liegt unter LocalApplicationData, claude schreibt ~/.claude.json.
 home=$(mktemp -d)
 trap 'rm -rf "$home"' EXIT
-env -u XDG_DATA_HOME -u XDG_CONFIG_HOME HOME="$home" PATH="$PWD/tests/node_modules/@anthropic-ai/claude-code/bin:$PATH" \
+env -u XDG_DATA_HOME -u XDG_CONFIG_HOME HOME="$home" TMPDIR="$home" PATH="$PWD/tests/node_modules/@anthropic-ai/claude-code/bin:$PATH" \
   mono "$runner" tests/bin/Debug/net48/TresorBackup.Tests.dll -noappdomain "$@"
