@@ -58,6 +58,10 @@ namespace TresorBackup
             {
                 Assert.Null(Einstellungen.Laden());
                 Directory.CreateDirectory(wissen);
+                File.WriteAllText(Cfg.SettingsFile, "{kaputt");
+                Assert.Null(Einstellungen.Laden());
+                Assert.Equal("{kaputt", File.ReadAllText(Cfg.SettingsFile));
+                File.Delete(Cfg.SettingsFile);
                 var e = Einstellungen.Laden();
                 Assert.Equal(wissen, e.Wissensordner);
                 Assert.Equal(new[] { "sftp:tresorbackup@10.10.10.20:/mnt/bknvme/tresor-backup/repo", "sftp:tresorbackup@10.10.10.20:/mnt/hdd24/tresor-backup/repo" },

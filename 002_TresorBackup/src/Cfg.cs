@@ -141,9 +141,9 @@ namespace TresorBackup {
     }
 
     private static Einstellungen Migration() {
-      // Builds settings only when both the password file and the key exist and the Wissen folder
-      // is in Documents.
-      if (!File.Exists(Cfg.PwFile) || !File.Exists(Cfg.Key)) return null;
+      // Builds settings only when no settings file exists yet, both the password file and the key
+      // exist and the Wissen folder is in Documents.
+      if (File.Exists(Cfg.SettingsFile) || !File.Exists(Cfg.PwFile) || !File.Exists(Cfg.Key)) return null;
       string wissen = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Wissen");
       if (!Directory.Exists(wissen)) return null;
       Einstellungen e = new Einstellungen { Wissensordner = wissen, TageBehalten = 2, Wochen = 0, Monate = 0, Pruefen = "nie" };

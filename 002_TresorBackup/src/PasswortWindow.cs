@@ -135,12 +135,16 @@ namespace TresorBackup {
                     // failed even though key passwd returned 0.
                     if (r.Code != 0 || Restic.Run(t, np, "cat", "config").Code != 0) {
                         string why = r.Code != 0 ? Restic.Short(r) : "neues Passwort greift nicht";
+                        // Targets whose revert fails keep the new password and are named.
+                        string left = "";
                         foreach (Ablage d in done)
-                            Restic.Run(d, np, "key", "passwd", "--new-password-file", of);
+                            if (Restic.Run(d, np, "key", "passwd", "--new-password-file", of).Code != 0) left += " „" + d.Name + "“";
                         // The current target is reverted only if key passwd succeeded and only the
                         // check with the new password failed.
-                        if (r.Code == 0) Restic.Run(t, np, "key", "passwd", "--new-password-file", of);
+                        if (r.Code == 0 && Restic.Run(t, np, "key", "passwd", "--new-password-file", of).Code != 0) left += " „" + t.Name + "“";
                         Log.W("Passwortwechsel abgebrochen bei " + t.Name + ": " + why);
+                        if (left != "")
+                            return "„" + t.Name + "“: " + why + ". Nicht zurückgesetzt, dort gilt das neue Passwort:" + left + ".";
                         return "„" + t.Name + "“: " + why + ". Alles bleibt beim alten Passwort.";
                     }
                     done.Add(t);

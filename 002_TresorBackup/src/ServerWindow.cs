@@ -57,10 +57,10 @@ namespace TresorBackup
 
             // Befehl für den Server – fertig ausgefüllt, kopieren und einfügen.
             // Der eigene Schlüssel steht schon drin: kein Abtippen, keine kryptischen Formate.
-            string key;
+            string key; bool keyOk = false;
             // If the key cannot be read, the error text takes its place, so the box and tooltip
-            // show it.
-            try { key = SshSetup.PublicKey(); } catch (Exception ex) { key = ex.Message; }
+            // show it; the copy button then shows the error instead of copying it.
+            try { key = SshSetup.PublicKey(); keyOk = true; } catch (Exception ex) { key = ex.Message; }
             var cmd = UI.Mono("", 11.5, "Faint");
             cmd.Margin = new Thickness(0, 8, 0, 0);
             cmd.TextWrapping = TextWrapping.Wrap;
@@ -74,21 +74,25 @@ namespace TresorBackup
             copy.Click += (s, e) =>
             {
                 string u = user.Text.Trim(), p = path.Text.Trim();
-                if (!SafeArg(u) || !PathsOk(p))
+                if (!keyOk || !SafeArg(u) || !PathsOk(p))
                 {
                     result.Foreground = UI.B("Red");
-                    result.Text = "Erst Benutzer und Ordner richtig ausfüllen.";
+                    result.Text = keyOk ? "Erst Benutzer und Ordner richtig ausfüllen." : key;
                     return;
                 }
                 try
                 {
                     // Clipboard.SetText can throw while another process holds the clipboard. The
-                    // status line then stays as it was.
+                    // status line then says so.
                     Clipboard.SetText(SetupCommand(u, p, key));
                     result.Foreground = UI.B("Acc");
                     result.Text = "Kopiert – jetzt auf dem Server einfügen und Enter drücken.";
                 }
-                catch { }
+                catch
+                {
+                    result.Foreground = UI.B("Red");
+                    result.Text = "Zwischenablage gerade belegt – bitte nochmal.";
+                }
             };
             var box = UI.Panel(UI.V(new UIElement[]
             {
@@ -211,6 +215,10 @@ namespace TresorBackup
         void ShowDisks(List<Disk> found)
         {
             disks.Children.Clear();
+            // Ticks of an earlier probe go; their folders stay in the field, editable again, and
+            // are ticked below where they match a disk of this probe.
+            chosen.Clear();
+            path.IsEnabled = true;
             if (found == null || found.Count == 0) return;
             // An empty or failed probe keeps the previous lastDisks, and DiskLabel still uses
             // them.
