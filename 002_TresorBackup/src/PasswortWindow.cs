@@ -143,9 +143,8 @@ namespace TresorBackup {
                         // check with the new password failed.
                         if (r.Code == 0 && Restic.Run(t, np, "key", "passwd", "--new-password-file", of).Code != 0) left += " „" + t.Name + "“";
                         Log.W("Passwortwechsel abgebrochen bei " + t.Name + ": " + why);
-                        if (left != "")
-                            return "„" + t.Name + "“: " + why + ". Nicht zurückgesetzt, dort gilt das neue Passwort:" + left + ".";
-                        return "„" + t.Name + "“: " + why + ". Alles bleibt beim alten Passwort.";
+                        return "„" + t.Name + "“: " + why + (left != "" ? ". Nicht zurückgesetzt, dort gilt das neue Passwort:" + left + "."
+                                                                        : ". Alles bleibt beim alten Passwort.");
                     }
                     done.Add(t);
                 }
