@@ -5,7 +5,7 @@ cd "$(dirname "$0")"
 # restic.exe und seine Lizenz für das Setup; hier Debians restic.
 restic_exe=${RESTIC_EXE:-/usr/bin/restic}
 restic_lizenz=${RESTIC_LIZENZ:-/usr/share/doc/restic/copyright}
-dotnet build 001_TresorBackup/TresorBackupSetup.csproj -nologo -v q -p:ResticExe="$restic_exe" -p:ResticLizenz="$restic_lizenz"
+dotnet build TresorBackupSetup/TresorBackupSetup.csproj -nologo -v q -p:ResticExe="$restic_exe" -p:ResticLizenz="$restic_lizenz"
 dotnet build tests/TresorBackup.Tests.csproj -nologo -v q
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 # Ein eigenes Zuhause (auch für Temporäres): Cfg.Dir liegt unter LocalApplicationData, claude schreibt ~/.claude.json.

@@ -2,7 +2,7 @@
 // HttpListener on 127.0.0.1 that serves <id>/latest.json, <id>/latest.sig and the update file, the
 // way Aktualisierung asks for them. TRESOR_BACKUP_UPDATEURL points the program at it.
 // It signs with the private half of the key made for this project; the public half is the
-// resource SkySchluessel (002_TresorBackup/SkySchluessel.xml). A release build puts the
+// resource SkySchluessel (TresorBackup/SkySchluessel.xml). A release build puts the
 // publisher's public key there instead.
 using System;
 using System.Collections.Generic;
