@@ -48,7 +48,7 @@ namespace TresorBackup
             try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | (SecurityProtocolType)12288; }
             catch { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; }
             var c = new WebClient();
-            c.Headers[HttpRequestHeader.UserAgent] = "fentaLix-Updater/1.0 (tresorbackup 1.3.0)";
+            c.Headers[HttpRequestHeader.UserAgent] = "fentaLix-Updater/1.0 (tresorbackup " + Cfg.Version + ")";
             c.Headers[HttpRequestHeader.CacheControl] = "no-cache";
             return c;
         }
@@ -93,7 +93,7 @@ namespace TresorBackup
             if (!Regex.IsMatch(info.Datei, @"^[A-Za-z0-9][A-Za-z0-9._-]{0,80}\.exe$"))
                 throw new Exception("Ungültiger Dateiname im Update");
             // Only a strictly newer version is offered; null means no update.
-            return new Version(info.Version) > new Version("1.3.0") ? info : null;
+            return new Version(info.Version) > new Version(Cfg.Version) ? info : null;
         }
 
         public static string Laden(Info u)

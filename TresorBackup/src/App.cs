@@ -79,7 +79,7 @@ namespace TresorBackup
                 new ToolStripMenuItem("Einstellungen …", null, delegate { OpenSettings(); }),
                 new ToolStripSeparator(),
                 new ToolStripMenuItem("Nach Updates suchen", null, delegate { SearchUpdate(true); }),
-                new ToolStripMenuItem("Version 1.3.0") { Enabled = false },
+                new ToolStripMenuItem("Version " + Cfg.Version) { Enabled = false },
                 new ToolStripMenuItem("Beenden", null,
                     delegate { tray.Visible = false; ExitThread(); })
             });
@@ -187,7 +187,7 @@ namespace TresorBackup
                         updTimer.Interval = 6 * Hour;
                         if (manual)
                             tray.ShowBalloonTip(4000, "Tresor-Backup",
-                                "Du hast die neueste Version (1.3.0).", ToolTipIcon.Info);
+                                "Du hast die neueste Version (" + Cfg.Version + ").", ToolTipIcon.Info);
                     }
                     else
                     {

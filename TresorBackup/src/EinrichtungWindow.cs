@@ -807,7 +807,7 @@ namespace TresorBackup
             p.Children.Add(UI.Section("Info"));
             var log = UI.IconBtn("edit", "Protokoll öffnen");
             log.Click += (s, a) => { if (File.Exists(Cfg.LogFile)) Process.Start("notepad.exe", "\"" + Cfg.LogFile + "\""); };
-            var ver = UI.T("Version 1.3.0", 12.5, "Faint");
+            var ver = UI.T("Version " + Cfg.Version, 12.5, "Faint");
             ver.VerticalAlignment = VerticalAlignment.Center;
             ver.Margin = new Thickness(12, 0, 0, 0);
             var lic = UI.IconBtn("edit", "Lizenzen", "Tresor-Backup nutzt restic (BSD-2-Lizenz) zum Verschlüsseln.");

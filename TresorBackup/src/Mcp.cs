@@ -62,7 +62,7 @@ namespace TresorBackup
                     return new Dictionary<string, object> {
                         { "protocolVersion", p != null && p.ContainsKey("protocolVersion") ? p["protocolVersion"] : "2025-06-18" },
                         { "capabilities", new Dictionary<string, object> { { "tools", new Dictionary<string, object>() } } },
-                        { "serverInfo", new Dictionary<string, object> { { "name", "tresor-backup" }, { "version", "1.3.0" } } },
+                        { "serverInfo", new Dictionary<string, object> { { "name", "tresor-backup" }, { "version", Cfg.Version } } },
                         { "instructions", "Read-only access to the encrypted restic backups of the user's knowledge folder" + (e0 != null ? " (" + e0.Wissensordner + ")" : "") + ". Paths are relative to that folder, e.g. 'Start.md'. 'stand' = 'aktuell' (default), 'vortag' or a snapshot id. 'ablage' = one of " + liste + " (default: the first reachable)." }
                     };
                 case "ping":

@@ -34,7 +34,7 @@ namespace TresorBackup
                 Directory.CreateDirectory(Cfg.Dir);
                 // Übriggebliebene alte Programmdateien einer Aktualisierung aufräumen.
                 try { foreach (var f in Directory.GetFiles(Cfg.Dir, "*.alt-*")) Werkzeug.DelFile(f); } catch { }
-                Log.W("Gestartet, Version 1.3.0");
+                Log.W("Gestartet, Version " + Cfg.Version);
                 System.Windows.Forms.Application.ThreadException += (s, e) => Log.W("FEHLER " + e.Exception);
                 System.Threading.Thread.GetDomain().UnhandledException += (s, e) => Log.W("FEHLER " + e.ExceptionObject);
                 System.Windows.Threading.Dispatcher.CurrentDispatcher.UnhandledException += (s, e) =>
