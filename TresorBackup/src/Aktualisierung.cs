@@ -45,7 +45,7 @@ namespace TresorBackup
         static WebClient Client()
         {
             // Some runtimes reject the combined value; the catch then falls back to TLS 1.2 alone.
-            try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | (SecurityProtocolType)12288; }
+            try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; }
             catch { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; }
             var c = new WebClient();
             c.Headers[HttpRequestHeader.UserAgent] = "fentaLix-Updater/1.0 (tresorbackup " + Cfg.Version + ")";
@@ -70,7 +70,7 @@ namespace TresorBackup
                 rsa.FromXmlString(Schluessel());
                 // The signature covers the raw bytes and is checked before any parsing, so any
                 // change to the manifest fails here.
-                if (!rsa.VerifyData(json, (string)CryptoConfig.MapNameToOID("SHA256"), sig))
+                if (!rsa.VerifyData(json, CryptoConfig.MapNameToOID("SHA256"), sig))
                     throw new Exception("Unterschrift des Updates ungültig");
             }
 

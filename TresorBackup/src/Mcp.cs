@@ -13,7 +13,7 @@ namespace TresorBackup
         // ---------- Protokoll: einfach über Leitungen schreiben und lesen.
         //    Die Rückgaben an Claude werden in Textform aufgebaut. ----------
 
-        static readonly JavaScriptSerializer J = new JavaScriptSerializer { MaxJsonLength = 2147483647 };
+        static readonly JavaScriptSerializer J = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
         /// <summary>
         /// Over this many UTF-8 bytes datei_lesen returns only the first 200000 characters followed
         /// by a cut marker.
