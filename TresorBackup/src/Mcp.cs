@@ -54,16 +54,16 @@ namespace TresorBackup
             switch (method)
             {
                 case "initialize":
-                    var e0 = Einstellungen.Laden();
+                    var e = Einstellungen.Laden();
                     // Die Ablagen werden Claude mitgegeben, ohne dass sie danach fragen muss.
-                    string liste = (e0 != null && e0.Ablagen.Count > 0) ? string.Join(", ", e0.Ablagen.Select(a => "'" + a.Name + "'")) : "(none set up yet)";
+                    string liste = (e != null && e.Ablagen.Count > 0) ? string.Join(", ", e.Ablagen.Select(a => "'" + a.Name + "'")) : "(none set up yet)";
                     // The client's requested protocol version is echoed back; the fixed value is
                     // used only when none is sent.
                     return new Dictionary<string, object> {
                         { "protocolVersion", p != null && p.ContainsKey("protocolVersion") ? p["protocolVersion"] : "2025-06-18" },
                         { "capabilities", new Dictionary<string, object> { { "tools", new Dictionary<string, object>() } } },
                         { "serverInfo", new Dictionary<string, object> { { "name", "tresor-backup" }, { "version", Cfg.Version } } },
-                        { "instructions", "Read-only access to the encrypted restic backups of the user's knowledge folder" + (e0 != null ? " (" + e0.Wissensordner + ")" : "") + ". Paths are relative to that folder, e.g. 'Start.md'. 'stand' = 'aktuell' (default), 'vortag' or a snapshot id. 'ablage' = one of " + liste + " (default: the first reachable)." }
+                        { "instructions", "Read-only access to the encrypted restic backups of the user's knowledge folder" + (e != null ? " (" + e.Wissensordner + ")" : "") + ". Paths are relative to that folder, e.g. 'Start.md'. 'stand' = 'aktuell' (default), 'vortag' or a snapshot id. 'ablage' = one of " + liste + " (default: the first reachable)." }
                     };
                 case "ping":
                     return new Dictionary<string, object>();
@@ -197,12 +197,12 @@ namespace TresorBackup
                         // Only node lines are entries; restic's snapshot header line is skipped.
                         if (!line.Contains("\"struct_type\":\"node\"")) continue;
                         var node = J.Deserialize<Dictionary<string, object>>(line);
-                        var p2 = (string)node["path"];
+                        var nodePath = (string)node["path"];
                         // The listed folder itself comes back as a node and is left out.
-                        if (p2 == path) continue;
+                        if (nodePath == path) continue;
                         // Paths are shown relative to the knowledge folder, matching what the
                         // tools accept as pfad.
-                        var rel = p2.StartsWith(vp) ? p2.Substring(vp.Length).TrimStart('/') : p2;
+                        var rel = nodePath.StartsWith(vp) ? nodePath.Substring(vp.Length).TrimStart('/') : nodePath;
                         var isDir = (string)node["type"] == "dir";
                         sb.AppendLine((isDir ? "[Ordner] " : "") + rel + ((string)node["type"] == "file" && node.ContainsKey("size") ? "  (" + node["size"] + " B)" : ""));
                     }

@@ -173,7 +173,7 @@ namespace TresorBackup
                 if (Werkzeug.RunHidden(Cfg.Ssh, args, out o, 25000) != 0) return null;
                 var skip = new[] { "tmpfs", "devtmpfs", "udev", "overlay", "none", "shm", "efivarfs", "lxcfs" };
                 // Systempfade: Boot-Partition, Docker-/Snap-Zeug.
-                var canned = new[] { "/dev", "/run", "/sys", "/proc", "/boot", "/snap", "/var/lib/docker", "/var/snap" };
+                var systemPaths = new[] { "/dev", "/run", "/sys", "/proc", "/boot", "/snap", "/var/lib/docker", "/var/snap" };
                 var found = new List<Disk>();
                 // The first line is the df header.
                 foreach (var line in o.Split('\n').Skip(1))
@@ -190,7 +190,7 @@ namespace TresorBackup
                         // under 1 GiB are dropped. A device already listed, such as a bind mount,
                         // keeps only its first mount.
                         if (skip.Contains(c[0]) || total < 1048576 || mnt.Contains(" ")
-                            || canned.Any(s => mnt == s || mnt.StartsWith(s + "/"))
+                            || systemPaths.Any(s => mnt == s || mnt.StartsWith(s + "/"))
                             || found.Any(x => x.Dev == c[0])) continue;
                         // KiB to bytes, for example 2048 blocks becomes 2097152.
                         found.Add(new Disk { Dev = c[0], Mount = mnt, Total = total * 1024, Free = free * 1024 });

@@ -160,7 +160,7 @@ namespace TresorBackup
             // The cross follows the button's foreground, so it changes colour with the style.
             x.SetBinding(System.Windows.Shapes.Shape.StrokeProperty, new System.Windows.Data.Binding("Foreground") { Source = closeBtn });
             closeBtn.Content = x;
-            closeBtn.Click += (param0, param1) => Close();
+            closeBtn.Click += (s, e) => Close();
             bar.Children.Add(closeBtn);
             // DragMove throws when the button is no longer pressed.
             bar.MouseLeftButtonDown += (s, e) => { try { DragMove(); } catch { } };

@@ -194,9 +194,9 @@ namespace TresorBackup
             Busy = true;
             // A background thread, so a hanging step cannot keep the process alive once the window
             // is gone.
-            new System.Threading.Thread(Install_) { IsBackground = true }.Start();
+            new System.Threading.Thread(Run) { IsBackground = true }.Start();
 
-            void Install_()
+            void Run()
             {
                 string err = null, note = null;
                 Action<string> step = s =>
