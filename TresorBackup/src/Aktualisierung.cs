@@ -7,7 +7,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
-using WpfApplication = System.Windows.Application;
 
 namespace TresorBackup
 {

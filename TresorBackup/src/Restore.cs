@@ -9,8 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Forms;
 using WpfRadio = System.Windows.Controls.RadioButton;
 using WpfButton = System.Windows.Controls.Button;
-using WpfBrushes = System.Windows.Media.Brushes;
-using WpfApplication = System.Windows.Application;
 
 namespace TresorBackup
 {
