@@ -224,7 +224,7 @@ namespace TresorBackup {
           // become the newest 10,000.
           if (File.Exists(Cfg.LogFile) && new FileInfo(Cfg.LogFile).Length > 1000000) {
             string[] lines = File.ReadAllLines(Cfg.LogFile);
-            File.WriteAllLines(Cfg.LogFile, System.Linq.Enumerable.Skip(lines, lines.Length / 2));
+            File.WriteAllLines(Cfg.LogFile, lines.Skip(lines.Length / 2));
           }
           File.AppendAllText(Cfg.LogFile, DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss") + "  " + msg + Environment.NewLine, Encoding.UTF8);
         } catch { }

@@ -35,7 +35,7 @@ namespace TresorBackup
                 try { foreach (var f in Directory.GetFiles(Cfg.Dir, "*.alt-*")) Werkzeug.DelFile(f); } catch { }
                 Log.W("Gestartet, Version " + Cfg.Version);
                 System.Windows.Forms.Application.ThreadException += (s, e) => Log.W("FEHLER " + e.Exception);
-                System.Threading.Thread.GetDomain().UnhandledException += (s, e) => Log.W("FEHLER " + e.ExceptionObject);
+                AppDomain.CurrentDomain.UnhandledException += (s, e) => Log.W("FEHLER " + e.ExceptionObject);
                 System.Windows.Threading.Dispatcher.CurrentDispatcher.UnhandledException += (s, e) =>
                 {
                     Log.W("FEHLER " + e.Exception);

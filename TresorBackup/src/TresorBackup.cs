@@ -126,7 +126,7 @@ namespace TresorBackup
             // shadow show.
             WindowStyle = System.Windows.WindowStyle.None; AllowsTransparency = true; Background = System.Windows.Media.Brushes.Transparent;
             ResizeMode = System.Windows.ResizeMode.NoResize; WindowStartupLocation = System.Windows.WindowStartupLocation.CenterScreen;
-            FontFamily = new System.Windows.Media.FontFamily("Segoe UI"); FontSize = 14d; Foreground = UI.B("Tx");
+            FontFamily = new System.Windows.Media.FontFamily("Segoe UI"); FontSize = 14; Foreground = UI.B("Tx");
             TextOptions.SetTextFormattingMode(this, System.Windows.Media.TextFormattingMode.Display);
             UseLayoutRounding = true; SnapsToDevicePixels = true;
             var ico = UI.AppIcon(); if (ico != null) Icon = ico;
