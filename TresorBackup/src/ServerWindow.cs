@@ -94,17 +94,13 @@ namespace TresorBackup
                     result.Text = "Zwischenablage gerade belegt – bitte nochmal.";
                 }
             };
-            var box = UI.Panel(UI.V(new UIElement[]
-            {
+            var box = UI.Panel(UI.V(
                 UI.Row(UI.Icon("terminal", 20, UI.B("Acc")),
-                    UI.V(new UIElement[]
-                    {
+                    UI.V(
                         UI.T("Server vorbereiten", 14, "Tx"),
                         UI.T("Befehl einmal auf dem Server ausführen. Er legt Benutzer und Ordner an und lässt diesen PC hinein.",
-                             12.5, "Dim", false)
-                    }), copy),
-                cmd
-            }));
+                             12.5, "Dim", false)), copy),
+                cmd));
             box.Margin = new Thickness(0, 6, 0, 10);
             box.ToolTip = "Läuft auf Linux-Servern (Debian, Ubuntu, Proxmox, Raspberry Pi …). Schlüssel dieses PCs:\n" + key;
 
@@ -139,14 +135,13 @@ namespace TresorBackup
             var cancel = UI.Btn("Abbrechen", false); cancel.Margin = new Thickness(0, 0, 8, 0);
             cancel.Click += delegate { Close(); };
 
-            var right = UI.H(new UIElement[] { cancel, ok });
+            var right = UI.H(cancel, ok);
             var foot = new DockPanel();
             DockPanel.SetDock(right, Dock.Right);
             foot.Children.Add(right);
-            foot.Children.Add(UI.H(new UIElement[] { test }));
+            foot.Children.Add(UI.H(test));
 
-            Body.Content = UI.V(new UIElement[]
-            {
+            Body.Content = UI.V(
                 UI.T("Server (SFTP)", 20, "Tx"),
                 UI.M(UI.T("Der Server braucht SSH. Am besten einen eigenen Benutzer nur für Backups anlegen.",
                      14, "Dim", false), 0, 4, 0, 14),
@@ -154,8 +149,7 @@ namespace TresorBackup
                 box,
                 UI.M(result, 0, 0, 0, 8),
                 disks,
-                UI.Footer(foot)
-            });
+                UI.Footer(foot));
         }
 
         // Findet die Festplatten des entfernten Rechners über df in der SSH-Sitzung.
@@ -240,18 +234,16 @@ namespace TresorBackup
             foreach (var d in found)
             {
                 string target = DiskTarget(d);
-                var detail = UI.V(new UIElement[]
-                {
+                var detail = UI.V(
                     UI.T(UI.Size(d.Free) + " frei", 12.5, "Dim", false),
-                    UI.Meter(d.Total > 0 ? 1 - (double)d.Free / d.Total : 0, 96)
-                });
+                    UI.Meter(d.Total > 0 ? 1 - (double)d.Free / d.Total : 0, 96));
                 ((TextBlock)detail.Children[0]).HorizontalAlignment = HorizontalAlignment.Right;
                 var card = new System.Windows.Controls.Primitives.ToggleButton
                 {
                     Style = UI.S("Card"),
                     IsChecked = chosen.Contains(target),
                     Content = UI.Row(UI.Icon("hdd", 20, UI.B("Acc")),
-                        UI.V(new UIElement[] { UI.T(d.Mount, 14, "Tx"), UI.T(UI.Size(d.Total) + " · Sicherung in " + target, 12.5, "Dim", false) }), detail)
+                        UI.V(UI.T(d.Mount, 14, "Tx"), UI.T(UI.Size(d.Total) + " · Sicherung in " + target, 12.5, "Dim", false)), detail)
                 };
                 // IsChecked is set in the initializer before these handlers are attached, so
                 // building the card raises no Checked event.
@@ -334,7 +326,7 @@ namespace TresorBackup
 
         static void Add(Grid g, string label, TextBox tb, int row, int col, int span)
         {
-            var p = UI.V(new UIElement[] { UI.M(UI.Dim(label), 0, 0, 0, 5), tb });
+            var p = UI.V(UI.M(UI.Dim(label), 0, 0, 0, 5), tb);
             // Leaves 5 px gaps between columns and none on the outer edges. col + span >= 3 marks
             // the last column.
             p.Margin = new Thickness(col == 0 ? 0 : 5, 0, col + span >= 3 ? 0 : 5, 10);
