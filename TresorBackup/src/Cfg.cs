@@ -79,7 +79,7 @@ namespace TresorBackup {
 
     public string Beschreibung() {
       if (IstServer) return HostSpec + (Port != 22 ? ":" + Port : "") + ":" + Pfad;
-      if (Art == "laufwerk") { string o = Ort(); return o ?? "nicht angeschlossen"; }
+      if (Art == "laufwerk") return Ort() ?? "nicht angeschlossen";
       return Pfad;
     }
 

@@ -14,7 +14,7 @@ namespace TresorBackup {
     /// <summary>
     /// Label must not be null; Alle always sets it, empty when the volume has no label.
     /// </summary>
-    public string Titel { get { string r = Root.TrimEnd('\\'); return r + "  " + (Label.Length > 0 ? Label : Typ); } }
+    public string Titel { get { return Root.TrimEnd('\\') + "  " + (Label.Length > 0 ? Label : Typ); } }
   }
 
   internal static class Laufwerke {

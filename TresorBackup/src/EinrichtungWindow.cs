@@ -224,9 +224,8 @@ namespace TresorBackup
             // A folder not among the found vaults is listed first so the current choice stays
             // visible.
             if (!string.IsNullOrEmpty(vault) && !shown.Contains(vault, StringComparer.OrdinalIgnoreCase)) shown.Insert(0, vault);
-            foreach (var d in shown)
+            foreach (var path in shown)
             {
-                string path = d;
                 var info = UI.T(path, 12.5, "Dim");
                 var r = new RadioButton
                 {

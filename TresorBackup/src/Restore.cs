@@ -107,15 +107,13 @@ namespace TresorBackup
                 if (r.Item2.Count == 0) { list.Children.Add(UI.Panel(UI.Dim("Noch keine Sicherung."))); continue; }
                 foreach (var snap in r.Item2)
                 {
-                    // Each handler captures its own snapshot through this local.
-                    var s = snap;
                     // All rows share one group name, so only one snapshot can be checked across
                     // all drives.
                     var row = new WpfRadio { Style = UI.S("Card"), GroupName = "snap" };
                     row.Content = UI.Row(UI.Icon("clock", 20, UI.B("Acc")),
                         UI.T(snap.Time.ToString("dddd, dd.MM.yyyy   HH:mm", Cfg.De), 14, "Tx", bold: true),
                         UI.Mono(snap.Id.Substring(0, 8), 12, "Faint"));
-                    row.Checked += delegate { selected = s; restore.IsEnabled = true; };
+                    row.Checked += delegate { selected = snap; restore.IsEnabled = true; };
                     list.Children.Add(row);
                 }
             }

@@ -294,8 +294,7 @@ namespace TresorBackup
             // "System".
             string mnt = d != null ? d.Mount : p.EndsWith("/tresor-backup") ? p.Substring(0, p.Length - "/tresor-backup".Length) : p;
             if (mnt == "" || mnt == "/" || mnt == "/srv") return "System";
-            string t = mnt.TrimEnd('/');
-            return t.Split('/').Last();
+            return mnt.TrimEnd('/').Split('/').Last();
         }
 
         // Muss zuerst passen: ein Apostroph im Benutzer würde hinter dem Quoting weitermachen.
