@@ -220,16 +220,13 @@ namespace TresorBackup
 
             disks.Children.Add(UI.Section("Festplatten auf dem Server – eine oder mehrere"));
             // Bereits eingetragene Ziele, die genau zu einer Platte passen, sind schon angehakt.
-            if (chosen.Count == 0)
+            var saved = Paths(path.Text);
+            for (int i = 0; i < saved.Length; i++)
             {
-                var saved = Paths(path.Text);
-                for (int i = 0; i < saved.Length; i++)
-                {
-                    var d = found.FirstOrDefault(x => saved[i].StartsWith(DiskTarget(x), StringComparison.Ordinal));
-                    // Only a folder exactly equal to a disk's target gets ticked. A subfolder of
-                    // it does not.
-                    if (d != null && saved[i] == DiskTarget(d)) chosen.Add(saved[i]);
-                }
+                var d = found.FirstOrDefault(x => saved[i].StartsWith(DiskTarget(x), StringComparison.Ordinal));
+                // Only a folder exactly equal to a disk's target gets ticked. A subfolder of it
+                // does not.
+                if (d != null && saved[i] == DiskTarget(d)) chosen.Add(saved[i]);
             }
             foreach (var d in found)
             {
